@@ -678,4 +678,74 @@ namespace LAUNjER.WPF
             }
         }
     }
+
+    class iUpdate
+    {
+        public static string VersionUri = "https://downloads.example/Update/version";
+        public static string SetupUri = "https://downloads.example/Update/Setup.exe";
+
+        public static bool CheckUpdate()
+        {
+            App.LocalVersion = Assembly.GetEntryAssembly().GetName().Version.ToString();
+
+            try
+            {
+                App.ServerVersion = iNet.getResponse(VersionUri).Trim();
+                return new Version(App.ServerVersion) > new Version(App.LocalVersion);
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        public static void CreateINI(string version)
+        {
+            File.WriteAllText(Environment.CurrentDirectory + "/LAUNjER.ini", "[LAUNjER]\r\nVersion=" + version + "\r\n");
+        }
+    }
+
+
+    class iUI
+    {
+        public static void LoadMainWindow()
+        {
+            var area = Screen.PrimaryScreen.WorkingArea;
+
+            MainWindow.SelfRef.Left = area.Right / App.DpiScale - MainWindow.SelfRef.Width;
+            MainWindow.SelfRef.Top = area.Bottom / App.DpiScale - MainWindow.SelfRef.Height;
+        }
+
+        public static void LoadContextMenuStrip()
+        {
+            App.cm.Items.Add("Open", null, (sender, e) => ShowMainWindow());
+            App.cm.Items.Add("Update", null, (sender, e) => Process.Start(iUpdate.SetupUri));
+            App.cm.Items.Add("Exit", null, (sender, e) => System.Windows.Application.Current.Shutdown());
+
+            App.cm.Items[1].Visible = false;
+        }
+
+        public static void LoadNotifyIcon()
+        {
+            App.nIcon.Icon = Resources.j_500;
+            App.nIcon.Text = MainWindow.SelfRef.Title;
+            App.nIcon.ContextMenuStrip = App.cm;
+            App.nIcon.MouseClick += (sender, e) =>
+            {
+                if (e.Button == MouseButtons.Left)
+                    ShowMainWindow();
+            };
+            App.nIcon.Visible = true;
+        }
+
+        private static void ShowMainWindow()
+        {
+            MainWindow.SelfRef.Show();
+            MainWindow.SelfRef.Activate();
+            MainWindow.SelfRef.ShowInTaskbar = true;
+            App.Hiden = false;
+
+            App.nIcon.Icon = Resources.j_500;
+        }
+    }
 }

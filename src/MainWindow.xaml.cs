@@ -261,6 +261,21 @@ namespace LAUNjER.WPF
             bSettings.Background = new SolidColorBrush(Color.FromRgb(75, 75, 75));
         }
 
+        private void BNews_Click(object sender, RoutedEventArgs e)
+        {
+            ListViewItem1.IsSelected = true;
+        }
+
+        private void BLinks_Click(object sender, RoutedEventArgs e)
+        {
+            ListViewItem2.IsSelected = true;
+        }
+
+        private void BApps_Click(object sender, RoutedEventArgs e)
+        {
+            ListViewItem3.IsSelected = true;
+        }
+
         private void BSettings_Click(object sender, RoutedEventArgs e)
         {
             dNewsScrollPanel.Visibility = Visibility.Collapsed;

@@ -512,6 +512,9 @@ namespace LAUNjER.WPF
 
             for (int i = 0; i < text.Length; i++)
             {
+                if (parag[parag.Length - 1].Text == null)
+                    parag[parag.Length - 1].Text = new App.tText[1];
+
                 if (iscode == true)
                     if (text[i] != '<')
                         parag[parag.Length - 1].Text[parag[parag.Length - 1].T].Text += text[i].ToString();
@@ -528,7 +531,7 @@ namespace LAUNjER.WPF
                         }
 
                     if (text[i + 1] == 'p' && text[i + 2] == '>')   //<p>
-                        parag[parag.Length - 1].Text = new App.tText[1];
+                        parag[parag.Length - 1] = new App.tParag { Text = new App.tText[1] };
 
                     else if (text[i + 1] == 'b' && text[i + 2] == '>')   //<b>
                         parag[parag.Length - 1].Text[parag[parag.Length - 1].T].Bold = true;
@@ -537,11 +540,11 @@ namespace LAUNjER.WPF
                         parag[parag.Length - 1].Text[parag[parag.Length - 1].T].Italic = true;
 
                     else if (text[i + 1] == 'h' && text[i + 2] == '2' && text[i + 3] == '>')   //<h2>
-                        parag[parag.Length - 1].Text = new App.tText[1];
+                        parag[parag.Length - 1] = new App.tParag { Text = new App.tText[1] };
 
                     else if (text[i + 1] == 'i' && text[i + 2] == 'm' && text[i + 3] == 'g')   //<img
                     {
-                        parag[parag.Length - 1].Text = new App.tText[1];            //Очищаем массив текста
+                        parag[parag.Length - 1] = new App.tParag { Text = new App.tText[1] };   //Очищаем массив текста
                         parag[parag.Length - 1].Text[parag[parag.Length - 1].T].Img = true;
 
                         int z = 10;

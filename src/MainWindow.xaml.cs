@@ -191,7 +191,7 @@ namespace LAUNjER.WPF
                                 link.TextDecorations = null;
                                 link.IsEnabled = true;
                                 link.Inlines.Add(mParag[m].Text[t].Text);
-                                link.NavigateUri = new Uri(mParag[m].Text[t].Url);
+                                link.NavigateUri = new Uri(mParag[m].Text[t].Url, UriKind.RelativeOrAbsolute);
                                 link.RequestNavigate += (sender, args) =>
                                 {
                                     if (args.Uri.IsAbsoluteUri &&

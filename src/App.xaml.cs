@@ -438,19 +438,24 @@ namespace LAUNjER.WPF
 
             App.Digest.Url = "https://news.example/rss";
 
-            var dig = iNet.getResponse(App.Digest.Url);
-
-            System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
-            doc.XmlResolver = null;
-            doc.Load(App.Digest.Url);
-
-            System.Xml.XmlNodeList items = doc.SelectNodes("rss/channel/item");
-
-            if (App.Digest.NewsCount != items.Count || App.Digest.Text != dig)
+            try
             {
-                isNew = true;
-                App.Digest.Text = dig;
+                var dig = iNet.getResponse(App.Digest.Url);
+
+                System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
+                doc.XmlResolver = null;
+                doc.Load(App.Digest.Url);
+
+                System.Xml.XmlNodeList items = doc.SelectNodes("rss/channel/item");
+
+                if (App.Digest.NewsCount != items.Count || App.Digest.Text != dig)
+                {
+                    isNew = true;
+                    App.Digest.Text = dig;
+                }
             }
+            catch
+            { }
 
             return isNew;
         }

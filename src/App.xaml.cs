@@ -390,9 +390,6 @@ namespace LAUNjER.WPF
 
             wc.Proxy = myProxy;
 
-            string[] s2 = fromUrl.Split(':');
-            fromUrl = "http:" + s2[1];
-
             Stream stream = wc.OpenRead(fromUrl);
             image = Image.FromStream(stream);
 

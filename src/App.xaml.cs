@@ -186,6 +186,8 @@ namespace LAUNjER.WPF
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
             HttpWebResponse response = (HttpWebResponse)request.GetResponse();
             Stream resStream = response.GetResponseStream();
+            Decoder decoder = Encoding.UTF8.GetDecoder();
+            char[] chars = new char[Encoding.UTF8.GetMaxCharCount(buf.Length)];
             int count = 0;
 
             do
@@ -193,11 +195,12 @@ namespace LAUNjER.WPF
                 count = resStream.Read(buf, 0, buf.Length);
                 if (count != 0)
                 {
-                    sb.Append(Encoding.UTF8.GetString(buf, 0, count));
+                    sb.Append(chars, 0, decoder.GetChars(buf, 0, count, chars, 0));
                 }
             }
             while (count > 0);
 
+            response.Close();
             return sb.ToString();
         }
 

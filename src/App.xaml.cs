@@ -331,7 +331,7 @@ namespace LAUNjER.WPF
             MainWindow.SelfRef.pbDrevo.Value = 0;
             MainWindow.SelfRef.pbDrevo.Visibility = System.Windows.Visibility.Hidden;
             MainWindow.SelfRef.btDrevoDownload.Visibility = System.Windows.Visibility.Visible;
-            MainWindow.SelfRef.btDrevoDownload.Content = "Execute";
+            MainWindow.SelfRef.btDrevoDownload.Content = e.Error == null ? "Execute" : "Download";
             MainWindow.SelfRef.sDrevoSize.Visibility = System.Windows.Visibility.Hidden;
             MainWindow.SelfRef.sDrevoSize.Text = "1.2 Mb";
         }
@@ -349,7 +349,7 @@ namespace LAUNjER.WPF
             MainWindow.SelfRef.pbUfaCams.Value = 0;
             MainWindow.SelfRef.pbUfaCams.Visibility = System.Windows.Visibility.Hidden;
             MainWindow.SelfRef.btUfaCamsDownload.Visibility = System.Windows.Visibility.Visible;
-            MainWindow.SelfRef.btUfaCamsDownload.Content = "Execute";
+            MainWindow.SelfRef.btUfaCamsDownload.Content = e.Error == null ? "Execute" : "Download";
             MainWindow.SelfRef.sUfaCamsSize.Visibility = System.Windows.Visibility.Hidden;
             MainWindow.SelfRef.sUfaCamsSize.Text = "130 Mb";
         }
@@ -367,7 +367,7 @@ namespace LAUNjER.WPF
             MainWindow.SelfRef.pbMiners.Value = 0;
             MainWindow.SelfRef.pbMiners.Visibility = System.Windows.Visibility.Hidden;
             MainWindow.SelfRef.btMinersDownload.Visibility = System.Windows.Visibility.Visible;
-            MainWindow.SelfRef.btMinersDownload.Content = "Execute";
+            MainWindow.SelfRef.btMinersDownload.Content = e.Error == null ? "Execute" : "Download";
             MainWindow.SelfRef.sMinersSize.Visibility = System.Windows.Visibility.Hidden;
             MainWindow.SelfRef.sMinersSize.Text = "1.7 Mb";
         }

@@ -509,7 +509,7 @@ namespace LAUNjER.WPF
 
         public static App.tParag[] ParseHtml(int n)
         {
-            bool iscode = false;
+            bool isText = false;
             App.tParag[] parag = new App.tParag[1];
             int p = 0;
 
@@ -520,13 +520,13 @@ namespace LAUNjER.WPF
                 if (parag[parag.Length - 1].Text == null)
                     parag[parag.Length - 1].Text = new App.tText[1];
 
-                if (iscode == true)
+                if (isText == true)
                     if (text[i] != '<')
                         parag[parag.Length - 1].Text[parag[parag.Length - 1].T].Text += text[i].ToString();
 
                 if (text[i] == '<')
                 {
-                    iscode = false;             //код тегов - не текст
+                    isText = false;             //код тегов - не текст
 
                     if (i - 1 > 0)
                         if (text[i - 1] != '>' && text[i + 1] != '/')
@@ -582,7 +582,7 @@ namespace LAUNjER.WPF
                 }
                 if (text[i] == '>')
                 {
-                    iscode = true;              //текст
+                    isText = true;              //текст
 
                     if (text[i - 2] == '/' && text[i - 1] == 'p')
                         if (i != text.Length - 1)

@@ -250,7 +250,7 @@ namespace LAUNjER.WPF
         public static void DownloadApp(string app)
         {
             string uri = "";
-            string targetDir = "";
+            string targetFile = "";
 
             switch (app)
             {
@@ -263,11 +263,11 @@ namespace LAUNjER.WPF
                     else
                         uri = "https://downloads.example/Apps/DREVO/x86/DREVO.exe";
 
-                    targetDir = Environment.CurrentDirectory + "/Apps/DREVO/DREVO.exe";
+                    targetFile = Environment.CurrentDirectory + "/Apps/DREVO/DREVO.exe";
 
                     Uri url = new Uri(uri);
                     WebClient wc = new WebClient();
-                    wc.DownloadFileAsync(url, targetDir);
+                    wc.DownloadFileAsync(url, targetFile);
                     wc.DownloadProgressChanged += DownloadDrevoProgressChanged;
                     wc.DownloadFileCompleted += DownloadDrevoFileCompleted;
 
@@ -285,11 +285,11 @@ namespace LAUNjER.WPF
                     else
                         uri = "https://downloads.example/Apps/UfaCams/UfaCams.zip";
 
-                    targetDir = Environment.CurrentDirectory + "/Apps/UfaCams/UfaCams.zip";
+                    targetFile = Environment.CurrentDirectory + "/Apps/UfaCams/UfaCams.zip";
 
                     Uri url2 = new Uri(uri);
                     WebClient wc2 = new WebClient();
-                    wc2.DownloadFileAsync(url2, targetDir);
+                    wc2.DownloadFileAsync(url2, targetFile);
                     wc2.DownloadProgressChanged += DownloadUfaCamsProgressChanged;
                     wc2.DownloadFileCompleted += DownloadUfaCamsFileCompleted;
 
@@ -307,11 +307,11 @@ namespace LAUNjER.WPF
                     else
                         uri = "https://downloads.example/Games/Miners/Miners.zip";
 
-                    targetDir = Environment.CurrentDirectory + "/Apps/Miners/Miners.zip";
+                    targetFile = Environment.CurrentDirectory + "/Apps/Miners/Miners.zip";
 
                     Uri url3 = new Uri(uri);
                     WebClient wc3 = new WebClient();
-                    wc3.DownloadFileAsync(url3, targetDir);
+                    wc3.DownloadFileAsync(url3, targetFile);
                     wc3.DownloadProgressChanged += DownloadMinersProgressChanged;
                     wc3.DownloadFileCompleted += DownloadMinersFileCompleted;
 

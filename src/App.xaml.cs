@@ -34,7 +34,7 @@ namespace LAUNjER.WPF
         public static bool is64BitOS;
         public static string LocalVersion = "0";
         public static string ServerVersion = "0";
-        public static bool Hiden = true;
+        public static bool Hidden = true;
         public static float DpiScale;
 
         public static NotifyIcon nIcon = new NotifyIcon();
@@ -751,7 +751,7 @@ namespace LAUNjER.WPF
             MainWindow.SelfRef.Show();
             MainWindow.SelfRef.Activate();
             MainWindow.SelfRef.ShowInTaskbar = true;
-            App.Hiden = false;
+            App.Hidden = false;
 
             App.nIcon.Icon = Resources.j_500;
         }

@@ -49,7 +49,7 @@ namespace LAUNjER.WPF
 
         private void Window_Loaded(Object sender, RoutedEventArgs e)
         {
-            if (App.Hiden == true)
+            if (App.Hidden == true)
             {
                 this.Hide();
             }
@@ -222,7 +222,7 @@ namespace LAUNjER.WPF
         {
             MainWindow.SelfRef.ShowInTaskbar = false;
             this.Hide();
-            App.Hiden = true;
+            App.Hidden = true;
         }
 
         private void Window_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)

@@ -477,11 +477,11 @@ namespace LAUNjER.WPF
                 foreach (System.Xml.XmlNode node in items)
                 {
 
-                    System.Xml.XmlNode attr; attr = node.SelectSingleNode("title"); string title = attr != null ? attr.InnerText : "";
-                    System.Xml.XmlNode attr1; attr1 = node.SelectSingleNode("link"); string link = attr1 != null ? attr1.InnerText : "";
-                    System.Xml.XmlNode attr2; attr2 = node.SelectSingleNode("description"); string description = attr2 != null ? attr2.InnerText : "";
-                    System.Xml.XmlNode attr3; attr3 = node.SelectSingleNode("pubDate"); string date = attr3 != null ? attr3.InnerText : "";
-                    System.Xml.XmlNode attr4; attr4 = node.SelectSingleNode("guid"); string id = attr4 != null ? attr4.InnerText : "";
+                    System.Xml.XmlNode titleNode = node.SelectSingleNode("title"); string title = titleNode != null ? titleNode.InnerText : "";
+                    System.Xml.XmlNode linkNode = node.SelectSingleNode("link"); string link = linkNode != null ? linkNode.InnerText : "";
+                    System.Xml.XmlNode descriptionNode = node.SelectSingleNode("description"); string description = descriptionNode != null ? descriptionNode.InnerText : "";
+                    System.Xml.XmlNode dateNode = node.SelectSingleNode("pubDate"); string date = dateNode != null ? dateNode.InnerText : "";
+                    System.Xml.XmlNode idNode = node.SelectSingleNode("guid"); string id = idNode != null ? idNode.InnerText : "";
 
                     App.Digest.News[i].Title = title;
                     App.Digest.News[i].Link = link;

@@ -147,17 +147,13 @@ namespace LAUNjER.WPF
 
         public static Image ImageFromStream(Stream stream)
         {
-            Image returnImage = Image.FromStream(stream);
-            return returnImage;
+            return Image.FromStream(stream);
         }
 
 
         public static System.Windows.Controls.Image BitmapToImage(Bitmap bmp)
         {
             var image = new System.Windows.Controls.Image();
-
-            MemoryStream ms1 = new MemoryStream();
-            bmp.Save(ms1, System.Drawing.Imaging.ImageFormat.Png);
 
             var memory = new System.IO.MemoryStream();
             bmp.Save(memory, System.Drawing.Imaging.ImageFormat.Png);
@@ -265,9 +261,8 @@ namespace LAUNjER.WPF
 
                     targetFile = Environment.CurrentDirectory + "/Apps/DREVO/DREVO.exe";
 
-                    Uri url = new Uri(uri);
                     WebClient wc = new WebClient();
-                    wc.DownloadFileAsync(url, targetFile);
+                    wc.DownloadFileAsync(new Uri(uri), targetFile);
                     wc.DownloadProgressChanged += DownloadDrevoProgressChanged;
                     wc.DownloadFileCompleted += DownloadDrevoFileCompleted;
 
@@ -287,9 +282,8 @@ namespace LAUNjER.WPF
 
                     targetFile = Environment.CurrentDirectory + "/Apps/UfaCams/UfaCams.zip";
 
-                    Uri url2 = new Uri(uri);
                     WebClient wc2 = new WebClient();
-                    wc2.DownloadFileAsync(url2, targetFile);
+                    wc2.DownloadFileAsync(new Uri(uri), targetFile);
                     wc2.DownloadProgressChanged += DownloadUfaCamsProgressChanged;
                     wc2.DownloadFileCompleted += DownloadUfaCamsFileCompleted;
 
@@ -309,9 +303,8 @@ namespace LAUNjER.WPF
 
                     targetFile = Environment.CurrentDirectory + "/Apps/Miners/Miners.zip";
 
-                    Uri url3 = new Uri(uri);
                     WebClient wc3 = new WebClient();
-                    wc3.DownloadFileAsync(url3, targetFile);
+                    wc3.DownloadFileAsync(new Uri(uri), targetFile);
                     wc3.DownloadProgressChanged += DownloadMinersProgressChanged;
                     wc3.DownloadFileCompleted += DownloadMinersFileCompleted;
 
@@ -381,23 +374,16 @@ namespace LAUNjER.WPF
 
         public static Bitmap DownloadImage(string fromUrl)
         {
-            Image image = null;
-
             WebClient wc = new WebClient();
             App.sProxy proxy = iText.GetProxy();
 
-            string host = proxy.ip;
-            int port = proxy.port;
-            WebProxy myProxy = new WebProxy(host, port);
+            WebProxy myProxy = new WebProxy(proxy.ip, proxy.port);
             myProxy.BypassProxyOnLocal = false;
 
             wc.Proxy = myProxy;
 
             Stream stream = wc.OpenRead(fromUrl);
-            image = Image.FromStream(stream);
-
-            Bitmap bmp = (Bitmap)image;
-            return bmp;
+            return (Bitmap)Image.FromStream(stream);
         }
     }
 

@@ -158,7 +158,7 @@ namespace LAUNjER.WPF
                             else if (mParag[m].Text[t].Img)
                             {
                                 imgInData = true;
-                                System.Windows.Media.Imaging.BitmapImage bitmap = new System.Windows.Media.Imaging.BitmapImage();
+                                System.Windows.Media.Imaging.BitmapImage bitmap;
                                 try
                                 {
                                     bitmap = iImage.BitmapToBitmapImage(iNet.DownloadImage(mParag[m].Text[t].Text));

@@ -497,7 +497,6 @@ namespace LAUNjER.WPF
         {
             bool isText = false;
             App.tParag[] parag = new App.tParag[1];
-            int p = 0;
 
             char[] text = App.Digest.News[n].Description.ToCharArray();
 
@@ -546,7 +545,6 @@ namespace LAUNjER.WPF
                         }
 
                         Array.Resize(ref parag, parag.Length + 1);                  //Добавляем новый параграф
-                        p = p + 1;
 
                         i += z;
                     }
@@ -574,7 +572,6 @@ namespace LAUNjER.WPF
                         if (i != text.Length - 1)
                         {
                             Array.Resize(ref parag, parag.Length + 1);
-                            p = p + 1;
                         }
 
                     if (text[i - 2] == '/' && text[i - 1] == 'b')
@@ -599,17 +596,7 @@ namespace LAUNjER.WPF
                         if (text[i - 3] == '/' && text[i - 2] == 'h' && text[i - 1] == '2')
                         {
                             Array.Resize(ref parag, parag.Length + 1);
-                            p = p + 1;
                         }
-                }
-            }
-
-            for (int i = 0; i < p; i++)
-            {
-                int n1 = 0;
-                while (n1 <= (parag[i]).T)
-                {
-                    n1 = n1 + 1;
                 }
             }
 

@@ -136,24 +136,24 @@ namespace LAUNjER.WPF
                             if (!mParag[m].Text[t].Img && !mParag[m].Text[t].Link)
                             {
                                 pParag[m].LineHeight = 1;
-                                var e = new System.Windows.Documents.Run(mParag[m].Text[t].Text);
+                                var run = new System.Windows.Documents.Run(mParag[m].Text[t].Text);
 
                                 if (mParag[m].Text[t].Italic && mParag[m].Text[t].Bold)
                                 {
-                                    var oBold = new System.Windows.Documents.Bold(new System.Windows.Documents.Italic(e));
+                                    var oBold = new System.Windows.Documents.Bold(new System.Windows.Documents.Italic(run));
                                     pParag[m].Inlines.Add(oBold);
                                 }
                                 else if (mParag[m].Text[t].Bold)
                                 {
-                                    var oBold = new System.Windows.Documents.Bold(e);
+                                    var oBold = new System.Windows.Documents.Bold(run);
                                     pParag[m].Inlines.Add(oBold);
                                 }
                                 else if (mParag[m].Text[t].Italic)
                                 {
-                                    var oItalic = new System.Windows.Documents.Italic(e);
+                                    var oItalic = new System.Windows.Documents.Italic(run);
                                     pParag[m].Inlines.Add(oItalic);
                                 }
-                                else pParag[m].Inlines.Add(e);
+                                else pParag[m].Inlines.Add(run);
                             }
                             else if (mParag[m].Text[t].Img)
                             {
